@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Security.Cryptography;
-using   NZlib.Streams;
+using   ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using System.Security;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -85,7 +85,7 @@ namespace SyveTix
 					{
 						wc = (char)((int)c + rot23);
 						if ((int)wc>(int)'Z')
-							wc = (char)((int)wc-90+65);
+							wc = (char)((int)wc-91+65);
 						rot23 = (int)wc-65;
 					}
 				}
@@ -119,7 +119,7 @@ namespace SyveTix
 				{
 					wc = (char)((int)c - rot23);
 					if ((int)wc < (int)'A')
-						wc = (char)((int)wc+90-65);
+						wc = (char)((int)wc+91-65);
 					rot23 = (int)c-65;
 				}
 				rsp = rsp + wc.ToString();
@@ -132,11 +132,11 @@ namespace SyveTix
 			int bigorder = 100;
 			int minuor = (int)'A';
 			int diff = bigorder - minuor +1;
-			int newasc = ((int)big-(int)minus);
+			int newasc = GetStraightIndex(big)-GetStraightIndex(minus)+minuor;
 			if (newasc<minuor)
 				newasc=newasc+diff;
 			
-			return 'Z';
+			return GetStraightChar(newasc);
 		}
 
 		public static char AddStraightChars(char one, char two)
@@ -148,7 +148,7 @@ namespace SyveTix
 			int onei = GetStraightIndex(one);
 			int twoi = GetStraightIndex(two);
 
-			return GetStraightChar(onei+twoi);
+			return GetStraightChar(onei+twoi-minuor);
 			
 		}
 
@@ -168,10 +168,10 @@ namespace SyveTix
 			int diff = bigorder - minuor  +1;
 			if (num>bigorder)
 				num = num - diff;
-			if (num < (int)'Z')
+			if (num <= (int)'Z')
 				return ((char)num);
 
-			return (bigorder-num).ToString()[0];
+			return (num-(int)'Z'-1).ToString()[0];
 		}
 	
 
@@ -235,7 +235,7 @@ namespace SyveTix
 					"Software\\Syvetix\\Mag.NET\\RegKeys");
 				string[] s = rk1.GetSubKeyNames();
 				foreach(string ts in s)
-					if (ts == compname)
+					if (string.Compare(ts, compname, true) == 0)
 					{
 						RegistryKey rk2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
 							"Software\\Syvetix\\Mag.NET\\RegKeys\\"+ts);
@@ -497,10 +497,10 @@ namespace SyveTix
 			sr.WriteLine("param comp: " + company);
 			sr.WriteLine("param regcode length: " + regCode.Length);
 			sr.WriteLine("param packid: " + packageid);
-			string unencoded = this.DecodeString(regCode, company);
-			sr.WriteLine("decoded: " + unencoded);
 			try
 			{
+				string unencoded = this.DecodeString(regCode, company);
+				sr.WriteLine("decoded: " + unencoded);
 				sr.WriteLine("8,3: " + unencoded.Substring(8,3));
 				if ( Convert.ToInt32(unencoded.Substring(8,3)) != 212 )
 				{
