@@ -100,9 +100,10 @@ namespace SyveTix.Tests
 			Assert.Equal("CA", st.Abbrev);
 			Assert.Equal("California - W2", st.ToString());
 			Assert.Equal("DE6", st.formname);
-			Assert.Equal("Wages", new SpecType("3~Federal~EFW2~f.xml~W2~Wages").description);
-			Assert.Equal("Federal", new SpecType("3~Federal~EFW2~f.xml~W2~Wages").Abbrev);
-			Assert.Equal("Federal", new SpecType("3~Federal~EFW2~f.xml~W2~Wages").Name);
+			st = new SpecType("3~Federal~EFW2~f.xml~W2~Wages");
+			Assert.Equal("Wages", st.description);
+			Assert.Equal("Federal", st.Abbrev);
+			Assert.Equal("Federal", st.Name);
 
 			string nospec = TempFile(System.Text.Encoding.ASCII.GetBytes("<Spec Jurisdiction=\"CA\"/>"));
 			Assert.Throws<Exception>(() => Utils.GetSpecType(nospec));
