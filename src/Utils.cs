@@ -95,7 +95,8 @@ namespace SyveTix
 		}
 		public static string WeakDecrypt(string encrypt)
 		{
-			encrypt = encrypt.ToUpper();
+			if (encrypt.Substring(1) != encrypt.Substring(1).ToUpper())
+				encrypt = encrypt.ToUpper();
 			int l = (int)encrypt[0] - (int)'A';
 			int rot23 = int.Parse(encrypt[1].ToString());
 			encrypt= encrypt.Substring(2, encrypt.Length-2);
@@ -197,7 +198,16 @@ namespace SyveTix
 			byte[] ba = new byte[free];
 			for (;;)
 			{
-				int btd = io.Read(ba, cnt, free);
+				int btd;
+				try
+				{
+					btd = io.Read(ba, cnt, free);
+				}
+				catch
+				{
+					io.Close();
+					throw;
+				}
 				if (btd <= 0)
 					break;
 				cnt+=btd;
@@ -263,9 +273,17 @@ namespace SyveTix
 				st.filename = xsp.GetAttribute("FileName");
 				st.formname = xsp.GetAttribute("FormName");
 				st.jurisdiction = xsp.GetAttribute("Jurisdiction");
-				if (xsp.GetAttribute("SpecId")==null)
-					throw new Exception("SPECID IS NULL!");
-				st.specID = int.Parse(xsp.GetAttribute("SpecId"));
+				try
+				{
+					if (xsp.GetAttribute("SpecId")==null)
+						throw new Exception("SPECID IS NULL!");
+					st.specID = int.Parse(xsp.GetAttribute("SpecId"));
+				}
+				catch
+				{
+					xsp.Close();
+					throw;
+				}
 				st.magmediaType = xsp.GetAttribute("MagMediaType");
 
 				xsp.Close();

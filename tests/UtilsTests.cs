@@ -38,6 +38,7 @@ namespace SyveTix.Tests
 				Assert.Equal("ABC123XYZ", Utils.WeakDecrypt(Utils.WeakEncrypt("ABC123XYZ")));
 				Assert.Equal("ZZZZ", Utils.WeakDecrypt(Utils.WeakEncrypt("zzzz")));
 				Assert.Equal("AB1", Utils.WeakDecrypt(Utils.WeakEncrypt("AB1~XYZ")));
+				Assert.Equal("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789ABCD", Utils.WeakDecrypt(Utils.WeakEncrypt("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789ABCD")));
 			}
 		}
 
