@@ -51,16 +51,16 @@ namespace SyveTix
 		public static string WeakEncrypt(string plain)
 		{
 			plain = plain.ToUpper();
-			int rval = plain.Length;
+			int length = plain.Length;
 			if (plain.IndexOf('~') != -1)
-				rval = plain.IndexOf("~");
+				length = plain.IndexOf("~");
 
-			char rchar = (char)((int)'A' + rval);
+			char rchar = (char)((int)'A' + length);
 			string rsp = rchar.ToString();
 	
 			Random r = new Random();
-			int rot23=r.Next(8)+1;
-			rsp = rsp +  rot23;
+			int rot=r.Next(8)+1;
+			rsp = rsp +  rot;
 			for (int i = 0; i < plain.Length; i++)
 			{
 				char c = plain[i];
@@ -79,14 +79,14 @@ namespace SyveTix
 						if (t==10)
 							t=0;
 						wc = t.ToString()[0];
-						rot23=t;
+						rot=t;
 					}
 					else
 					{
-						wc = (char)((int)c + rot23);
+						wc = (char)((int)c + rot);
 						if ((int)wc>(int)'Z')
 							wc = (char)((int)wc-91+65);
-						rot23 = (int)wc-65;
+						rot = (int)wc-65;
 					}
 				}
 				rsp  =rsp + wc.ToString();
@@ -97,14 +97,14 @@ namespace SyveTix
 		{
 			if (encrypt.Substring(1) != encrypt.Substring(1).ToUpper())
 				encrypt = encrypt.ToUpper();
-			int l = (int)encrypt[0] - (int)'A';
-			int rot23 = int.Parse(encrypt[1].ToString());
+			int length = (int)encrypt[0] - (int)'A';
+			int rot = int.Parse(encrypt[1].ToString());
 			encrypt= encrypt.Substring(2, encrypt.Length-2);
 			string rsp = string.Empty;
 			for(int i = 0; i < encrypt.Length; i++)
 			{
 				char c = encrypt[i];
-				if (i >= l)
+				if (i >= length)
 					return rsp;
                 
 				char wc = c;
@@ -114,14 +114,14 @@ namespace SyveTix
 					if (t==10)
 						t=0;
 					wc = t.ToString()[0];
-					rot23 = int.Parse(c.ToString());
+					rot = int.Parse(c.ToString());
 				}
 				else
 				{
-					wc = (char)((int)c - rot23);
+					wc = (char)((int)c - rot);
 					if ((int)wc < (int)'A')
 						wc = (char)((int)wc+91-65);
-					rot23 = (int)c-65;
+					rot = (int)c-65;
 				}
 				rsp = rsp + wc.ToString();
 			}
@@ -131,10 +131,10 @@ namespace SyveTix
 		public static char SubtractStraightChars(char big, char minus)
 		{
 			int bigorder = 100;
-			int minuor = (int)'A';
-			int diff = bigorder - minuor +1;
-			int newasc = GetStraightIndex(big)-GetStraightIndex(minus)+minuor;
-			if (newasc<minuor)
+			int minorder = (int)'A';
+			int diff = bigorder - minorder +1;
+			int newasc = GetStraightIndex(big)-GetStraightIndex(minus)+minorder;
+			if (newasc<minorder)
 				newasc=newasc+diff;
 			
 			return GetStraightChar(newasc);
@@ -144,12 +144,12 @@ namespace SyveTix
 		{
 
 			int bigorder = 100;
-			int minuor = (int)'A';
+			int minorder = (int)'A';
 
 			int onei = GetStraightIndex(one);
 			int twoi = GetStraightIndex(two);
 
-			return GetStraightChar(onei+twoi-minuor);
+			return GetStraightChar(onei+twoi-minorder);
 			
 		}
 
@@ -165,8 +165,8 @@ namespace SyveTix
 		public static char GetStraightChar(int num)
 		{
 			int bigorder = 100;
-			int minuor = (int)'A';
-			int diff = bigorder - minuor  +1;
+			int minorder = (int)'A';
+			int diff = bigorder - minorder  +1;
 			if (num>bigorder)
 				num = num - diff;
 			if (num <= (int)'Z')
