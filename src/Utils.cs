@@ -32,7 +32,7 @@ namespace SyveTix
 			string rsp = "";
 			// map the digits to A-J
 			foreach(char c in plain)
-				rsp += (char)((int)'A' + ((int)c - (int)'0'));
+				rsp += (char)('A' + (c - '0'));
 
 			return WeakEncrypt(rsp);
 		}
@@ -42,7 +42,7 @@ namespace SyveTix
 			string rsp = WeakDecrypt(enc);
 			string num = "";
 			foreach(char c in rsp)
-				num += (char)((int)c - (int)'A' + (int)'0');
+				num += (char)(c - 'A' + '0');
 
 			return num;
 		}
@@ -55,7 +55,7 @@ namespace SyveTix
 			if (plain.IndexOf('~') != -1)
 				length = plain.IndexOf("~");
 
-			char rchar = (char)((int)'A' + length);
+			char rchar = (char)('A' + length);
 			string rsp = rchar.ToString();
 	
 			Random r = new Random();
@@ -68,7 +68,7 @@ namespace SyveTix
 				// if the character is a special char, replace it with a random letter
 				if (c=='~')
 				{
-					wc = (char)((int)'A'+r.Next(20));
+					wc = (char)('A'+r.Next(20));
 				}
 				else
 				{
@@ -83,10 +83,10 @@ namespace SyveTix
 					}
 					else
 					{
-						wc = (char)((int)c + rot);
-						if ((int)wc>(int)'Z')
-							wc = (char)((int)wc-91+65);
-						rot = (int)wc-65;
+						wc = (char)(c + rot);
+						if (wc>'Z')
+							wc = (char)(wc-'Z'-1+'A');
+						rot = wc-'A';
 					}
 				}
 				rsp  =rsp + wc.ToString();
@@ -97,7 +97,7 @@ namespace SyveTix
 		{
 			if (encrypt.Substring(1) != encrypt.Substring(1).ToUpper())
 				encrypt = encrypt.ToUpper();
-			int length = (int)encrypt[0] - (int)'A';
+			int length = encrypt[0] - 'A';
 			int rot = int.Parse(encrypt[1].ToString());
 			encrypt= encrypt.Substring(2, encrypt.Length-2);
 			string rsp = string.Empty;
@@ -118,10 +118,10 @@ namespace SyveTix
 				}
 				else
 				{
-					wc = (char)((int)c - rot);
-					if ((int)wc < (int)'A')
-						wc = (char)((int)wc+91-65);
-					rot = (int)c-65;
+					wc = (char)(c - rot);
+					if (wc < 'A')
+						wc = (char)(wc+'Z'+1-'A');
+					rot = c-'A';
 				}
 				rsp = rsp + wc.ToString();
 			}
@@ -131,7 +131,7 @@ namespace SyveTix
 		public static char SubtractStraightChars(char big, char minus)
 		{
 			int bigorder = 100;
-			int minorder = (int)'A';
+			int minorder = 'A';
 			int diff = bigorder - minorder +1;
 			int newasc = GetStraightIndex(big)-GetStraightIndex(minus)+minorder;
 			if (newasc<minorder)
@@ -144,7 +144,7 @@ namespace SyveTix
 		{
 
 			int bigorder = 100;
-			int minorder = (int)'A';
+			int minorder = 'A';
 
 			int onei = GetStraightIndex(one);
 			int twoi = GetStraightIndex(two);
@@ -155,9 +155,9 @@ namespace SyveTix
 
 		public static int GetStraightIndex(char c)
 		{
-			int rsp = (int)c;
+			int rsp = c;
 			if (char.IsNumber(c))
-				rsp = (int)'Z' + int.Parse(c.ToString()) +1;
+				rsp = 'Z' + int.Parse(c.ToString()) +1;
 
 			return rsp;
 		}
@@ -165,14 +165,14 @@ namespace SyveTix
 		public static char GetStraightChar(int num)
 		{
 			int bigorder = 100;
-			int minorder = (int)'A';
+			int minorder = 'A';
 			int diff = bigorder - minorder  +1;
 			if (num>bigorder)
 				num = num - diff;
-			if (num <= (int)'Z')
+			if (num <= 'Z')
 				return ((char)num);
 
-			return (num-(int)'Z'-1).ToString()[0];
+			return (num-'Z'-1).ToString()[0];
 		}
 	
 
@@ -261,7 +261,7 @@ namespace SyveTix
 
 		public static SpecType GetSpecType(string XMLFilename)
 		{
-			System.Xml.XmlTextReader xsp = new System.Xml.XmlTextReader(new FileStream((XMLFilename), FileMode.Open, FileAccess.Read));
+			System.Xml.XmlTextReader xsp = new System.Xml.XmlTextReader(new FileStream(XMLFilename, FileMode.Open, FileAccess.Read));
 			xsp.XmlResolver = null;
 			while(xsp.Read())
 			{
