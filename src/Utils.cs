@@ -142,8 +142,6 @@ namespace SyveTix
 
 		public static char AddStraightChars(char one, char two)
 		{
-
-			int bigorder = 100;
 			int minorder = 'A';
 
 			int onei = GetStraightIndex(one);
@@ -184,9 +182,7 @@ namespace SyveTix
 			
 			ostream.Close();
 
-			byte[] rsp = bos.ToArray();
-			
-			return rsp;
+			return bos.ToArray();
 		}
 		public static byte[] DecompressToBytes( string compfile, out int free )
 		{
@@ -326,9 +322,7 @@ namespace SyveTix
 			ms.Close();
 			des.Clear();
             
-			byte[] enc = ms.ToArray();
-			
-			return enc;
+			return ms.ToArray();
 		}
 		public static byte[] DecryptBytes(byte[] ba, string skey)
 		{
@@ -350,15 +344,12 @@ namespace SyveTix
 			ms.Close();
 			des.Clear();
             
-			byte[] enc = ms.ToArray(); 
-			
-			return enc;
+			return ms.ToArray();
 		}
 
 		public static void Decrypt64(byte[] bain, string skey, string targ)
 		{
-			byte[] ba = null;
-			ba = DecryptBytes(bain, skey);
+			byte[] ba = DecryptBytes(bain, skey);
 			FileStream fi = new FileStream(targ, FileMode.Create);
 			fi.Write(ba,0 ,ba.Length);
 			fi.Close();			
@@ -396,8 +387,7 @@ namespace SyveTix
 			fis.Read(ba, 0, ba.Length);
 			fis.Close();
 			
-			byte[] rsp = DecryptBytes(ba, skey);
-			return rsp;
+			return DecryptBytes(ba, skey);
 		}
 	}
 
